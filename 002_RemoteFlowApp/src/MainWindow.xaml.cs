@@ -28,7 +28,8 @@ public partial class MainWindow : Window
         {
             if (_client is not null) await _client.DisposeAsync();
             _client = profile.Protocol switch { "FTP" => new FtpRemoteClient(false), "FTPS (Explicit TLS)" => new FtpRemoteClient(true), _ => new SftpRemoteClient() };
-            await _client.ConnectAsync(profile, TrustHost);
+            // Off the UI thread, which TrustHost needs free while a client waits for its answer.
+            await Task.Run(() => _client.ConnectAsync(profile, TrustHost));
             await ListAsync(profile.InitialRemotePath);
         });
     }
