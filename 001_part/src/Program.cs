@@ -15,7 +15,7 @@ internal class Program
         IRemoteFileSystemClient client = profile.Protocol switch { "FTP" => new FtpRemoteClient(false), "FTPS (Explicit TLS)" => new FtpRemoteClient(true), _ => new SftpRemoteClient() };
         try
         {
-            await client.ConnectAsync(profile, (_, _) => true);
+            await client.ConnectAsync(profile, TrustHost);
             switch (args[0].ToLowerInvariant())
             {
                 case "list":
@@ -43,6 +43,12 @@ internal class Program
         }
         catch (Exception ex) { Console.Error.WriteLine(ex.Message); return 10; }
         finally { await client.DisposeAsync(); }
+    }
+    // Asks on the console, as the desktop app asks in a dialog; no answer is a no.
+    private static bool TrustHost(string host, string fingerprint)
+    {
+        Console.Error.Write($"The server {host} is not known.\nFingerprint: {fingerprint}\nTrust it and connect? [y/N] ");
+        return Console.ReadLine()?.Trim().ToLowerInvariant() is "y" or "yes";
     }
     internal static void PrintUsage()
     {

@@ -10,6 +10,7 @@ public class SftpRemoteClient : IRemoteFileSystemClient
 {
     private SftpClient? _sftp;
     private SshClient? _ssh;
+    private string? _trustedFingerprint;
 
     /// <inheritdoc/>
     public async Task ConnectAsync(ConnectionProfile profile, Func<string, string, bool> trustHost)
@@ -17,7 +18,12 @@ public class SftpRemoteClient : IRemoteFileSystemClient
         _sftp = new SftpClient(profile.Host, profile.Port, profile.UserName, profile.Password);
         _ssh = new SshClient(profile.Host, profile.Port, profile.UserName, profile.Password);
         foreach (var client in new BaseClient[] { _sftp, _ssh })
-            client.HostKeyReceived += (_, e) => e.CanTrust = trustHost(profile.Host, e.FingerPrintSHA256);
+            client.HostKeyReceived += (_, e) =>
+            {
+                // The exec channel's connection shows the key again; once trusted, it is not asked about twice.
+                e.CanTrust = e.FingerPrintSHA256 == _trustedFingerprint || trustHost(profile.Host, e.FingerPrintSHA256);
+                if (e.CanTrust) _trustedFingerprint = e.FingerPrintSHA256;
+            };
         await _sftp.ConnectAsync(CancellationToken.None);
     }
 

@@ -8,6 +8,8 @@ namespace RemoteFlow.Tests;
 public class CliTests
 {
     private readonly string _config = Directory.CreateTempSubdirectory("remoteflow-").FullName;
+    // What the CLI reads when it asks whether to trust a server it doesn't know.
+    private string _answer = "y";
 
     public CliTests()
     {
@@ -66,6 +68,18 @@ public class CliTests
     }
 
     [Theory]
+    [InlineData("sftp")]
+    [InlineData("ftps")]
+    public void UntrustedServer_Exits10WithoutListing(string profile)
+    {
+        _answer = "n";
+        var result = Run("list", profile);
+        Assert.Equal(10, result.Code);
+        Assert.Contains("Trust it and connect? [y/N]", result.Err);
+        Assert.Equal("", result.Out);
+    }
+
+    [Theory]
     [InlineData("sftp-bad", "Permission denied")]
     [InlineData("ftp-bad", "Login incorrect")]
     public void WrongPassword_Exits10WithTheMessage(string profile, string message)
@@ -88,12 +102,14 @@ public class CliTests
 
     private (int Code, string Out, string Err) Run(params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RemoteFlow.Cli.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         // The CLI reads RemoteFlow/profiles.json from the application-data folder, which is this on Linux.
         start.Environment["XDG_CONFIG_HOME"] = _config;
         using var process = Process.Start(start)!;
+        process.StandardInput.WriteLine(_answer);
+        process.StandardInput.Close();
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEnd();
         process.WaitForExit();
