@@ -172,11 +172,10 @@ public partial class App : Application
     {
         // Throws on a malformed hex string; at startup that reaches the crash log and the "could
         // not start" dialog.
-        var color = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(colorHex);
-        var brush = new SolidColorBrush(color);
+        var color = (Color)ColorConverter.ConvertFromString(colorHex);
         // A new brush replaces the entry rather than editing it, so only DynamicResource
         // references pick up the swap.
-        Application.Current.Resources[key] = brush;
+        Application.Current.Resources[key] = new SolidColorBrush(color);
     }
 
     // ── Crash diagnostics ──────────────────────────────────────────────────────

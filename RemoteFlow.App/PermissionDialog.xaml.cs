@@ -1,5 +1,8 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace RemoteFlow.App
 {
@@ -67,9 +70,9 @@ namespace RemoteFlow.App
         }
 
         private static void SetBits(
-            System.Windows.Controls.CheckBox first,
-            System.Windows.Controls.CheckBox second,
-            System.Windows.Controls.CheckBox third,
+            CheckBox first,
+            CheckBox second,
+            CheckBox third,
             int digit)
         {
             // Each octal digit is read as 4 = first box, 2 = second, 1 = third.
@@ -100,16 +103,16 @@ namespace RemoteFlow.App
         }
 
         private static int GetBits(
-            System.Windows.Controls.CheckBox first,
-            System.Windows.Controls.CheckBox second,
-            System.Windows.Controls.CheckBox third)
+            CheckBox first,
+            CheckBox second,
+            CheckBox third)
         {
             return (first.IsChecked == true ? 0b100 : 0)
                 + (second.IsChecked == true ? 0b010 : 0)
                 + (third.IsChecked == true ? 0b001 : 0);
         }
 
-        private void ModeBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void ModeBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (_updating)
             {
@@ -127,9 +130,9 @@ namespace RemoteFlow.App
             _updating = false;
         }
 
-        private void ModeBox_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
+        private void ModeBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = !System.Text.RegularExpressions.Regex.IsMatch(e.Text, "^[0-7]+$");
+            e.Handled = !Regex.IsMatch(e.Text, "^[0-7]+$");
         }
 
         private void Apply_Click(object sender, RoutedEventArgs e)
